@@ -1,0 +1,10 @@
+using System;
+
+namespace Prilarex
+{
+    class WatchData
+    {
+        public static string pkcsPath = Environment.SystemDirectory + "\\SignatureP11.dll";
+
+    }
+}

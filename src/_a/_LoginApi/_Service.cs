@@ -1,0 +1,161 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Xml;
+
+namespace _a._LoginApi
+{
+    public static class _Service
+    {
+        public static string Token = "YOUR_SERVICE_TOKEN";
+
+        public static string PostXmlUrl = "https://www.signing-service.example/op/api/v1.0/postxml";
+
+        public static string PostXml(string xmlData)
+        {
+            try
+            {
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+                var url = PostXmlUrl;
+                var request = (HttpWebRequest)WebRequest.Create(url);
+                var action = url;
+
+                request.Headers.Add("SOAPAction", action);
+
+                var soapEnvelopeXml = new XmlDocument();
+                soapEnvelopeXml.XmlResolver = null;
+                var xml = xmlData;
+                soapEnvelopeXml.LoadXml(xml);
+
+                request.Accept = "text/xml";
+                request.Method = "POST";
+
+                using (Stream stream = request.GetRequestStream())
+                {
+                    using (StreamWriter writer = new StreamWriter(stream))
+                    {
+                        writer.Write(xml);
+                    }
+                }
+
+                Stream requestStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(requestStream);
+                //Result
+                string resultXMLT = stread.ReadToEnd();
+                return resultXMLT;
+            }
+            catch (Exception ex)
+            {
+                return "failed:" + ex.Message;
+            }
+        }
+
+        public static string EncCertificateUrl = "https://www.signing-service.example/ws/WebService.asmx?op=GetEncryptionCertificate";
+
+        public static string GetEncCertificateUrl(string soap)
+        {
+            try
+            {
+                var url = EncCertificateUrl;
+                ServicePointManager.ServerCertificateValidationCallback = (sender1, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+                var request = (HttpWebRequest)WebRequest.Create(url);
+                request.Headers.Add("SOAPAction", "http://tempuri.org/GetEncryptionCertificate");
+                request.ContentType = "text/xml;charset=\"utf-8\"";
+                request.Accept = "text/xml";
+                request.Method = "POST";
+
+                using (Stream stream = request.GetRequestStream())
+                {
+                    using (StreamWriter writer = new StreamWriter(stream))
+                    {
+                        writer.Write(soap);
+                    }
+                }
+
+                Stream requestStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(requestStream);
+                //Result
+                string resultXMLT = stread.ReadToEnd();
+                return resultXMLT;
+
+            }catch(Exception ex)
+            {
+                if (EncCertificateUrl.StartsWith("https://")&&ex.Message== "The remote server returned an error: (404) Not Found.")
+                {
+                    EncCertificateUrl = EncCertificateUrl.Replace("https://", "http://");
+                    return GetEncCertificateUrl(soap);
+                }
+
+                return "failed:" + ex.Message;
+            }
+        }
+
+        public static string PostUrlCheckVersion = "https://www.vendor-app.example/op/latest-exe-version";
+
+        public static string PostCheckVersion()
+        {
+            try
+            {
+                var url = PostUrlCheckVersion;
+                ServicePointManager.ServerCertificateValidationCallback = (sender1, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+                var request = (HttpWebRequest)WebRequest.Create(url);
+                request.Headers.Add("SOAPAction", "http://tempuri.org/GetEncryptionCertificate");
+                request.ContentType = "text/xml;charset=\"utf-8\"";
+                request.Accept = "text/xml";
+                request.Method = "POST";
+
+                request.GetRequestStream();
+
+                Stream requestStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(requestStream);
+                //Result
+                string resultXMLT = stread.ReadToEnd();
+                return resultXMLT;
+
+            }
+            catch (Exception ex)
+            {
+                if (PostUrlCheckVersion.StartsWith("https://") && ex.Message == "The remote server returned an error: (404) Not Found.")
+                {
+                    PostUrlCheckVersion = PostUrlCheckVersion.Replace("https://", "http://");
+                    return PostCheckVersion();
+                }
+                return "failed:" + ex.Message;
+            }
+        }
+
+        public static string PostXml(string xmlData,string serviceUrl)
+        {
+            try
+            {
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+                var url = serviceUrl;
+                var request = (HttpWebRequest)WebRequest.Create(url);
+                var action = url;
+
+                request.Headers.Add("SOAPAction", action);
+                request.Method = "POST";
+
+                using (Stream stream = request.GetRequestStream())
+                {
+                    using (StreamWriter writer = new StreamWriter(stream))
+                    {
+                        writer.Write(xmlData);
+                    }
+                }
+
+                Stream requestStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(requestStream);
+                //Result
+                string resultXMLT = stread.ReadToEnd();
+                
+                return resultXMLT;
+            }
+            catch (Exception ex)
+            {
+                return "failed:" + ex.Message;
+            }
+        }
+    }
+}
