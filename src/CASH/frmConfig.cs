@@ -30,6 +30,11 @@ namespace CASH
             InitializeComponent();
         }
 
+        public frmConfig(frmStart parent) : this()
+        {
+            this.parent = parent;
+        }
+
         private void frmConfig_Load(object sender, EventArgs e)
         {
             try
@@ -37,7 +42,7 @@ namespace CASH
                 BindAllIPs();
                 ShowRunningUrl();
 
-                _LoginApi._API l = _LoginApi._API.Get();
+                _a._LoginApi._API l = _a._LoginApi._API.Get();
                 lblVer.Text = l.CASHSolutionVer.Replace("CASHSolutionVer:", "v");
 
                 if (System.IO.File.Exists(SystemInfo.CacheDir + "app-info"))
@@ -128,7 +133,6 @@ namespace CASH
                 string ip = ddlips.SelectedItem.ToString();
                 string port = txtPort.Text;
 
-                parent = new frmStart();
                 if (parent.StartServices(ip, port))
                 {
                     ShowRunningUrl();

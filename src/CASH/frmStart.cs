@@ -12,6 +12,8 @@ using System.Windows.Forms;
 
 namespace CASH
 {
+    using XListener = SigningSolution.XListener;
+
     public class frmStart : Form
     {
         /// <summary>
@@ -29,7 +31,6 @@ namespace CASH
         /// unless the status began with StopVersionChange|.
         /// </summary>
         private static string NewVersionUrl="";
-        static API.Utility.BGW _bgw;
 
         private IContainer components = null;
         private Label lbLicenseExpired;
@@ -290,6 +291,45 @@ namespace CASH
             }
 
         }
+        /// <summary>
+        /// The port dialog's choice: restarts the listener on http://ip:port/, keeps ip:port in
+        /// app-info (read back by the dialog) and the port in app.inf (read at the next start).
+        /// Returns false, with a message, when the port is busy or the listener cannot start.
+        /// </summary>
+        public bool StartServices(string ip, string port)
+        {
+            try
+            {
+                if (pkiCommand.pkisupport.IsServerListeningThisPort(ip, int.Parse(port)))
+                {
+                    MessageBox.Show(port + " port is busy another service" + Environment.NewLine + "Go To Setting and change port no.", "CASH Solution", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return false;
+                }
+                XListener started = new XListener("http://" + ip + ":" + port + "/");
+                started.StartListen();
+                if (l != null)
+                {
+                    l.StopListen();
+                }
+                l = started;
+                portno = port;
+                File.WriteAllText(SystemInfo.CacheDir + "app-info", ip + ":" + port);
+                File.WriteAllText("app.inf", port);
+                StopStartToolStripMenuItem.Text = "Stop Server";
+                StopStartToolStripMenuItem.ForeColor = System.Drawing.Color.Red;
+                StopStartToolStripMenuItem.Image = global::CASH.Properties.Resources.stop;
+                settingToolStripMenuItem.Text = "Settings (Port " + portno + ")";
+                notifyIcon1.Text = "CASH Solution" + Environment.NewLine + "Running port is (" + portno + ")";
+                notifyIcon1.BalloonTipText = "Signing service is running, Port No.(" + portno + ")";
+                notifyIcon1.ShowBalloonTip(3000);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "CASH Solution", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
+        }
         private void RegistrationToolStripMenuItem_Click(object sender, EventArgs e)
         {
             CASH.Views.frmSelectCertificate f = new Views.frmSelectCertificate();
@@ -302,7 +342,7 @@ namespace CASH
         private void settingToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // The port dialog receives this form as its constructor argument.
-            CASH.Views.frmChangePort f = new Views.frmChangePort(this);
+            frmConfig f = new frmConfig(this);
             f.ShowDialog();
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
+using ClsPkcs11 = ClsPkcs11OldToken;
 
 namespace Prilarex
 {

@@ -32,7 +32,7 @@ namespace SigningSolution
 
                 Task.Factory.StartNew(async () =>
                 {
-                    while (true)
+                    while (listener.IsListening)
                     {
                         await Listen(listener);
                     }
@@ -69,9 +69,9 @@ namespace SigningSolution
                     response.AddHeader("Access-Control-Allow-Headers", "*");
                 }
                 response.AppendHeader("Access-Control-Allow-Origin", "*");
+                context.Response.KeepAlive = false;
                 context.Response.OutputStream.Write(_responseArray, 0, _responseArray.Length);
 
-                context.Response.KeepAlive = false;
 
                 context.Response.Close();
             }

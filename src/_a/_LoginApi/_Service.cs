@@ -10,6 +10,26 @@ namespace _a._LoginApi
     {
         public static string Token = "YOUR_SERVICE_TOKEN";
 
+        static _Service()
+        {
+            PostXmlUrl = ServiceUrl(PostXmlUrl);
+            EncCertificateUrl = ServiceUrl(EncCertificateUrl);
+            PostUrlCheckVersion = ServiceUrl(PostUrlCheckVersion);
+        }
+
+        /// <summary>
+        /// The vendor's url, or, when the ServiceUrl setting is set, the same path on that server.
+        /// </summary>
+        public static string ServiceUrl(string url)
+        {
+            string service = System.Configuration.ConfigurationManager.AppSettings["ServiceUrl"];
+            if (string.IsNullOrEmpty(service))
+            {
+                return url;
+            }
+            return service.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
+
         public static string PostXmlUrl = "https://www.signing-service.example/op/api/v1.0/postxml";
 
         public static string PostXml(string xmlData)
