@@ -23,7 +23,7 @@ namespace VendorServer
         /// <summary>Starts serving on 127.0.0.1:port with its data in dataDir; Stop() the listener to end.</summary>
         public static HttpListener Start(int port, string dataDir)
         {
-            Data.Open(dataDir);
+            Data.Open(dataDir, port);
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();

@@ -48,6 +48,10 @@ namespace iTextSharp.text.pdf
 
 namespace iTextSharp.text.pdf.security
 {
+    using System.Collections;
+    using Org.BouncyCastle.Asn1;
+    using Org.BouncyCastle.Asn1.X509;
+
     public enum CryptoStandard { CMS, CADES }
 
     public interface IExternalSignature
@@ -81,18 +85,80 @@ namespace iTextSharp.text.pdf.security
 
     public class CertificateInfo
     {
+        /// <summary>A distinguished name's fields by their short names (CN, O, OU, E, C, ...).</summary>
         public class X509Name
         {
-            public string GetField(string name) { throw new NotImplementedException("iText replacement; PDF signing, PDF hash signing, PDF verification and certificate details"); }
+            private readonly Org.BouncyCastle.Asn1.X509.X509Name name;
+
+            public X509Name(Org.BouncyCastle.Asn1.X509.X509Name name)
+            {
+                this.name = name;
+            }
+
+            /// <summary>The first value of the field, or null when the name has none.</summary>
+            public string GetField(string field)
+            {
+                DerObjectIdentifier oid = field == "E" ? Org.BouncyCastle.Asn1.X509.X509Name.EmailAddress
+                    : (DerObjectIdentifier)Org.BouncyCastle.Asn1.X509.X509Name.DefaultLookup[field.ToLowerInvariant()];
+                IList values = name.GetValueList(oid);
+                return values.Count > 0 ? (string)values[0] : null;
+            }
         }
-        public static X509Name GetSubjectFields(BcX509 cert) { throw new NotImplementedException("iText replacement; PDF signing, PDF hash signing, PDF verification and certificate details"); }
-        public static X509Name GetIssuerFields(BcX509 cert) { throw new NotImplementedException("iText replacement; PDF signing, PDF hash signing, PDF verification and certificate details"); }
+
+        public static X509Name GetSubjectFields(BcX509 cert)
+        {
+            return new X509Name(cert.SubjectDN);
+        }
+
+        public static X509Name GetIssuerFields(BcX509 cert)
+        {
+            return new X509Name(cert.IssuerDN);
+        }
     }
 
     public static class CertificateUtil
     {
-        public static string GetCRLURL(BcX509 certificate) { throw new NotImplementedException("iText replacement; PDF signing, PDF hash signing, PDF verification and certificate details"); }
-        public static string GetOCSPURL(BcX509 certificate) { throw new NotImplementedException("iText replacement; PDF signing, PDF hash signing, PDF verification and certificate details"); }
+        /// <summary>The first URI of the certificate's CRL distribution points, or null.</summary>
+        public static string GetCRLURL(BcX509 certificate)
+        {
+            Asn1OctetString ext = certificate.GetExtensionValue(X509Extensions.CrlDistributionPoints);
+            if (ext == null)
+            {
+                return null;
+            }
+            foreach (DistributionPoint dp in CrlDistPoint.GetInstance(Asn1Object.FromByteArray(ext.GetOctets())).GetDistributionPoints())
+            {
+                if (dp.DistributionPointName != null && dp.DistributionPointName.PointType == DistributionPointName.FullName)
+                {
+                    foreach (GeneralName gn in GeneralNames.GetInstance(dp.DistributionPointName.Name).GetNames())
+                    {
+                        if (gn.TagNo == GeneralName.UniformResourceIdentifier)
+                        {
+                            return DerIA5String.GetInstance(gn.Name).GetString();
+                        }
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>The OCSP responder URI of the certificate's authority information access, or null.</summary>
+        public static string GetOCSPURL(BcX509 certificate)
+        {
+            Asn1OctetString ext = certificate.GetExtensionValue(X509Extensions.AuthorityInfoAccess);
+            if (ext == null)
+            {
+                return null;
+            }
+            foreach (AccessDescription ad in AuthorityInformationAccess.GetInstance(Asn1Object.FromByteArray(ext.GetOctets())).GetAccessDescriptions())
+            {
+                if (ad.AccessMethod.Equals(AccessDescription.IdADOcsp) && ad.AccessLocation.TagNo == GeneralName.UniformResourceIdentifier)
+                {
+                    return DerIA5String.GetInstance(ad.AccessLocation.Name).GetString();
+                }
+            }
+            return null;
+        }
     }
 
     public class CertificateStatus { }
