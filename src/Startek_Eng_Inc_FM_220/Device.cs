@@ -271,6 +271,7 @@ namespace Startek_Eng_Inc_FM_220
 
                     FM220_Native.FP_DisplayImage(m_hConnect, (int)hdc, hFPImage, 0, 0,
                         imageWidth, imageHeight);
+                    g.ReleaseHdc(hdc);
                 }
                 return bmp;
             }
