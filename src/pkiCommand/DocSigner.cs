@@ -1,5 +1,9 @@
 using System;
+using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.security;
 
 namespace pkiCommand
 {
@@ -44,7 +48,43 @@ namespace pkiCommand
 
         private static void PdfSignature(X509Certificate2 cert, ref SignProperties pro)
         {
-            throw new NotImplementedException("iText replacement; PDF signing, PDF hash signing, PDF verification and certificate details");
+            try
+            {
+                if (!cert.HasPrivateKey)
+                {
+                    pro.Error_Message = "Private key not found";
+                    pro.Error_code = "OT-03";
+                    pro.status = "failed";
+                    return;
+                }
+                PdfReader reader = new PdfReader(Convert.FromBase64String(pro.data));
+                MemoryStream os = new MemoryStream();
+                PdfStamper stamper = PdfStamper.CreateSignature(reader, os, '\0');
+                PdfSignatureAppearance appearance = stamper.SignatureAppearance;
+                coordinate c = pro.pdfdetail.cood;
+                coordinate s = pro.pdfdetail.size;
+                appearance.SetVisibleSignature(new Rectangle(c.x, c.y, c.x + s.x, c.y + s.y), pro.pdfdetail.page, null);
+
+                Org.BouncyCastle.X509.X509CertificateParser cp = new Org.BouncyCastle.X509.X509CertificateParser();
+                Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(cert.RawData) };
+                IExternalSignature pks = new X509Certificate2Signature(cert, "SHA256");
+                MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.CMS);
+                pro.SignedData = Convert.ToBase64String(os.ToArray());
+                pro.status = "ok";
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("An internal error occurred."))
+                {
+                    pro.Error_Message = "User cancel the request";
+                }
+                else
+                {
+                    pro.Error_Message = ex.Message;
+                }
+                pro.Error_code = "OT-02";
+                pro.status = "failed";
+            }
         }
 
         // ---- XML, text, textdata and certificate authentication (the XML and text signing issue) ----

@@ -313,8 +313,7 @@ namespace pkiCommand
                         string serialnumber = pkcs7.SigningCertificate.SerialNumber.ToString();
                         string validfrom = pkcs7.SigningCertificate.NotBefore.ToString();
                         string validto = pkcs7.SigningCertificate.NotAfter.ToString();
-                        X509Certificate2 cert = new X509Certificate2();
-                        cert.Import(pkcs7.SigningCertificate.GetEncoded());
+                        X509Certificate2 cert = new X509Certificate2(pkcs7.SigningCertificate.GetEncoded());
                         string CRLOCSPverify = verifyCRL_OCSP(cert, pro);
                         value += "<certificate>";
                         value += "<attribute name='CN' >" + subject + "</attribute>"
