@@ -166,7 +166,7 @@ namespace CASH.Tests
             }
             finally
             {
-                crl.Close();
+                crl.Stop();
                 store.Remove(CaCert);
                 store.Close();
             }
