@@ -62,7 +62,7 @@ namespace VendorServer
                     context.Response.StatusCode = 404;
                     answer = "Not Found";
                 }
-                byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                byte[] bytes = path == "/ca.crl" ? Services.Crl() : Encoding.UTF8.GetBytes(answer);
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             }

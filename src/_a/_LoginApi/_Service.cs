@@ -63,6 +63,7 @@ namespace _a._LoginApi
                 StreamReader stread = new StreamReader(requestStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
+                stread.Close();
                 return resultXMLT;
             }
             catch (Exception ex)
@@ -97,6 +98,7 @@ namespace _a._LoginApi
                 StreamReader stread = new StreamReader(requestStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
+                stread.Close();
                 return resultXMLT;
 
             }catch(Exception ex)
@@ -131,6 +133,7 @@ namespace _a._LoginApi
                 StreamReader stread = new StreamReader(requestStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
+                stread.Close();
                 return resultXMLT;
 
             }
@@ -169,6 +172,7 @@ namespace _a._LoginApi
                 StreamReader stread = new StreamReader(requestStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
+                stread.Close();
                 
                 return resultXMLT;
             }
