@@ -58,6 +58,22 @@ namespace VendorServer
             }
         }
 
+        /// <summary>A certificate from the CA for publicKey, naming the CA's CRL.</summary>
+        public static X509Certificate Issue(X509Name subject, AsymmetricKeyParameter publicKey, int keyUsage, int years)
+        {
+            X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
+            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            gen.SetIssuerDN(CaCertificate.SubjectDN);
+            gen.SetSubjectDN(subject);
+            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            gen.SetNotAfter(DateTime.UtcNow.AddYears(years));
+            gen.SetPublicKey(publicKey);
+            gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(keyUsage));
+            gen.AddExtension(X509Extensions.CrlDistributionPoints, false, new CrlDistPoint(new[] { new DistributionPoint(new DistributionPointName(
+                new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, CrlUrl))), null, null) }));
+            return gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", CaKey));
+        }
+
         public static AsymmetricCipherKeyPair NewKeyPair()
         {
             RsaKeyPairGenerator g = new RsaKeyPairGenerator();

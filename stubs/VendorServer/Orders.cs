@@ -6,8 +6,6 @@ using System.Text;
 using System.Web;
 using System.Xml.Linq;
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.X509;
 using Prilarex;
@@ -76,18 +74,9 @@ namespace VendorServer
             {
                 return "error:Invalid certificate request";
             }
-            X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
-            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            gen.SetIssuerDN(Data.CaCertificate.SubjectDN);
-            gen.SetSubjectDN(csr.GetCertificationRequestInfo().Subject);
-            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            gen.SetNotAfter(DateTime.UtcNow.AddYears(2));
-            gen.SetPublicKey(csr.GetPublicKey());
-            gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation | KeyUsage.KeyEncipherment));
-            gen.AddExtension(X509Extensions.CrlDistributionPoints, false, new CrlDistPoint(new[] { new DistributionPoint(new DistributionPointName(
-                new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, Data.CrlUrl))), null, null) }));
             string ca = Convert.ToBase64String(Data.CaCertificate.GetEncoded());
-            return Convert.ToBase64String(gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", Data.CaKey)).GetEncoded()) + "^" + ca + "^" + ca;
+            X509Certificate cert = Data.Issue(csr.GetCertificationRequestInfo().Subject, csr.GetPublicKey(), KeyUsage.DigitalSignature | KeyUsage.NonRepudiation | KeyUsage.KeyEncipherment, 2);
+            return Convert.ToBase64String(cert.GetEncoded()) + "^" + ca + "^" + ca;
         }
     }
 }

@@ -12,7 +12,6 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.X509;
 
@@ -114,18 +113,10 @@ namespace VendorServer
             if (!File.Exists(pem))
             {
                 AsymmetricCipherKeyPair keys = Data.NewKeyPair();
-                X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
-                gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-                gen.SetIssuerDN(Data.CaCertificate.SubjectDN);
-                gen.SetSubjectDN(new X509Name("CN=Vendor Encryption,O=Vendor Test,C=IN"));
-                gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-                gen.SetNotAfter(DateTime.UtcNow.AddYears(5));
-                gen.SetPublicKey(keys.Public);
-                gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment));
                 using (StreamWriter w = new StreamWriter(pem))
                 {
                     PemWriter pw = new PemWriter(w);
-                    pw.WriteObject(gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", Data.CaKey)));
+                    pw.WriteObject(Data.Issue(new X509Name("CN=Vendor Encryption,O=Vendor Test,C=IN"), keys.Public, KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment, 5));
                     pw.WriteObject(keys.Private);
                 }
             }

@@ -52,12 +52,7 @@ namespace CASH.Tests
                 .Invoke(null, new object[] { DateTime.Now.AddHours(hours).ToString("dd-MM-yyyy HH") });
             string xml = new XElement("request", new XElement("command", command), new XElement("ts", "1"), new XElement("txn", "1"),
                 new XElement("key", key), new XElement("data", Convert.ToBase64String(Encoding.ASCII.GetBytes(data)))).ToString();
-            using (WebClient wc = new WebClient())
-            {
-                wc.Headers[HttpRequestHeader.Referer] = "https://www.signing-portal.example/";
-                wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                return wc.UploadString("http://127.0.0.1:18740/", "response=" + Uri.EscapeDataString(xml));
-            }
+            return Portal.Post(18740, xml);
         }
 
         [Theory]

@@ -94,23 +94,12 @@ namespace CASH.Tests
 
         static string Req(string cmd, string cn, string ft, string data, string page = "1", string cood = "100,100", string size = "200,60")
         {
-            string a = "";
-            foreach (string n in new[] { "CN", "O", "OU", "T", "E", "SN", "CA", "TC", "AP" })
-            {
-                a += "<attribute name='" + n + "'>" + (n == "CN" ? cn : n == "TC" ? "SG" : "") + "</attribute>";
-            }
-            return "<request><command>" + cmd + "</command><ts>1</ts><txn>t1</txn><certificate>" + a + "</certificate><file><attribute name='type'>" + ft
-                + "</attribute></file><pdf><page>" + page + "</page><cood>" + cood + "</cood><size>" + size + "</size></pdf><data>" + data + "</data></request>";
+            return Portal.Request(cmd, cn, "SG", ft, data, "<pdf><page>" + page + "</page><cood>" + cood + "</cood><size>" + size + "</size></pdf>");
         }
 
         static XElement Post(string xml)
         {
-            using (var wc = new WebClient())
-            {
-                wc.Headers[HttpRequestHeader.Referer] = "https://www.signing-portal.example/";
-                wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                return XElement.Parse(wc.UploadString(Url, "response=" + Uri.EscapeDataString(xml)));
-            }
+            return XElement.Parse(Portal.Post(18700, xml));
         }
 
         static string Data(XElement resp)
@@ -122,16 +111,6 @@ namespace CASH.Tests
         static string Verify(byte[] pdf)
         {
             return Encoding.Default.GetString(Convert.FromBase64String(Data(Post(Req("pkiNetworkVerSign", CN, "pdf", Convert.ToBase64String(pdf))))));
-        }
-
-        // what pkisupport.GetCertificate caches for these attributes once a licensed certificate was chosen
-        static void Chosen(X509Certificate2 cert)
-        {
-            foreach (string n in new[] { "CN", "O", "OU", "T", "E", "SN", "CA", "TC", "AP" })
-            {
-                typeof(pkiCommand.pkisupport).GetField("_" + n, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, n == "CN" ? CN : n == "TC" ? "SG" : "");
-            }
-            pkiCommand.pkisupport.cert = cert;
         }
 
         // the CA where X509Chain finds the issuer and, if served, its CRL on 127.0.0.1:18701, for the time of the call
@@ -190,7 +169,7 @@ namespace CASH.Tests
         [Fact]
         public void SignedPdfVerifiesAndChangedBytesDoNot()
         {
-            Chosen(Cert);
+            Portal.Behind(Cert, CN, "SG");
             byte[] signed;
             try
             {
@@ -219,7 +198,7 @@ namespace CASH.Tests
         public void SignHashGivesCmsOverTheHash()
         {
             byte[] content = Encoding.ASCII.GetBytes("byte ranges of the portal's pdf");
-            Chosen(Cert);
+            Portal.Behind(Cert, CN, "SG");
             try
             {
                 byte[] cms = Convert.FromBase64String(Data(Post(Req("pkiNetworkSignHash", CN, "pdf", Convert.ToBase64String(DigestUtilities.CalculateDigest("SHA-256", content))))));
@@ -239,7 +218,7 @@ namespace CASH.Tests
         [Fact]
         public void CertExtGivesTheChosenCertificate()
         {
-            Chosen(Cert);
+            Portal.Behind(Cert, CN, "SG");
             try
             {
                 WithCa(true, () =>

@@ -67,28 +67,11 @@ namespace CASH.Tests
             pkisupport.cert = null;
         }
 
-        static void Behind(X509Certificate2 c, string tc)
-        {
-            foreach (var f in new[] { "CN", "O", "OU", "T", "E", "SN", "CA", "TC", "AP" })
-                typeof(pkisupport).GetField("_" + f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, f == "CN" ? "xmltext" : f == "TC" ? tc : "");
-            pkisupport.cert = c;
-        }
+        static void Behind(X509Certificate2 c, string tc) { Portal.Behind(c, "xmltext", tc); }
 
-        static string Req(string cmd, string tc, string ft, string data, string extra = "")
-        {
-            return "<request><command>" + cmd + "</command><ts>1</ts><txn>7</txn><certificate>"
-                + string.Concat(new[] { "CN", "O", "OU", "T", "E", "SN", "CA", "TC", "AP" }.Select(a => "<attribute name='" + a + "'>" + (a == "CN" ? "xmltext" : a == "TC" ? tc : "") + "</attribute>"))
-                + "</certificate><file><attribute name='type'>" + ft + "</attribute></file>" + extra + "<data>" + data + "</data></request>";
-        }
+        static string Req(string cmd, string tc, string ft, string data, string extra = "") { return Portal.Request(cmd, "xmltext", tc, ft, data, extra); }
 
-        static string Post(string xml, string referer = "https://www.signing-portal.example/")
-        {
-            using (var wc = new WebClient())
-            {
-                wc.Headers[HttpRequestHeader.Referer] = referer;
-                return wc.UploadString(Url, "response=" + HttpUtility.UrlEncode(xml));
-            }
-        }
+        static string Post(string xml, string referer = "https://www.signing-portal.example/") { return Portal.Post(18710, xml, referer); }
 
         static string Data(string resp) { return Regex.Match(resp, "<data>(.*)</data>").Groups[1].Value; }
         static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
