@@ -84,8 +84,8 @@ namespace CASH.Tests
         [InlineData("pkiNetworkSign", "SG", "xml", "", "", "code='OT-11'")]
         [InlineData("pkiNetworkSign", "SG", "text", "cGF5", "<X509IncludeOption>AllCerts</X509IncludeOption>", "code='PE-09'")]
         [InlineData("pkiNetworkNone", "SG", "xml", "cGF5", "", "code='ER-05'")]
-        [InlineData("pkiNetworkSign", "SG", "xml", "PGEvPg==", "", "code='CR-06'")]
-        [InlineData("pkiNetworkSign", "SG", "text", "cGF5", "", "code='CR-06'")]
+        [InlineData("pkiNetworkEnc", "EN", "", "cGF5", "", "code='CR-06'")]
+        [InlineData("pkiNetworkCertAuth", "SG", "", "", "", "code='CR-06'")]
         public void RequestRulesAndNoLicence(string cmd, string tc, string ft, string data, string extra, string expected)
         {
             Assert.Contains(expected, Post(Req(cmd, tc, ft, data == "BIG" ? new string('A', 7 << 20) : data, extra)));
