@@ -49,8 +49,6 @@ namespace pkiCommand
             return pro.status == "failed" ? -1 : 0;
         }
 
-        // ---- PDF (the iText issue) ----
-
         private static void PdfSignature(X509Certificate2 cert, ref SignProperties pro)
         {
             try
@@ -91,8 +89,6 @@ namespace pkiCommand
                 pro.status = "failed";
             }
         }
-
-        // ---- XML, text, textdata and certificate authentication (the XML and text signing issue) ----
 
         private static void XmlSignature(X509Certificate2 cert, ref SignProperties pro)
         {

@@ -51,6 +51,7 @@ namespace pkiCommand
                 _CA = pro.CertDetail.CA;
                 _TC = pro.CertDetail.TC;
                 _AP = pro.CertDetail.AP;
+                cert = null;
 
                 X509Store store = new X509Store(StoreLocation.CurrentUser);                
                 store.Open(OpenFlags.ReadOnly);

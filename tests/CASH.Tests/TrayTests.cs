@@ -82,18 +82,34 @@ namespace CASH.Tests
         [Fact]
         public void SettingsMovesTheServiceToTheChosenPortAndTheNextStartUsesIt()
         {
-            tray.StopStartToolStripMenuItem_Click(null, EventArgs.Empty);
-            using (var dialog = new frmConfig(tray))
+            string appInfo = SystemInfo.CacheDir + "app-info";
+            string saved = File.Exists(appInfo) ? File.ReadAllText(appInfo) : null;
+            try
             {
-                dialog.Show();
-                Ui.Get<TextBox>(dialog, "txtPort").Text = "18602";
-                var shown = Ui.Messages(() => Ui.Call(dialog, "btnRunThisPort_Click"));
-                Assert.Equal(new[] { "Service started on http://127.0.0.1:18602/" }, shown);
+                tray.StopStartToolStripMenuItem_Click(null, EventArgs.Empty);
+                using (var dialog = new frmConfig(tray))
+                {
+                    dialog.Show();
+                    Ui.Get<TextBox>(dialog, "txtPort").Text = "18602";
+                    var shown = Ui.Messages(() => Ui.Call(dialog, "btnRunThisPort_Click"));
+                    Assert.Equal(new[] { "Service started on http://127.0.0.1:18602/" }, shown);
+                }
+                Assert.Equal("CASH Solution : Service is running", Ui.IsRunning(18602));
+                Assert.Equal("down", Ui.IsRunning(18601));
+                Assert.Equal("18602", pkiCommand.pkisupport.GetPortNO());
+                Assert.Equal("127.0.0.1:18602", SystemInfo.GetIpAndPort());
             }
-            Assert.Equal("CASH Solution : Service is running", Ui.IsRunning(18602));
-            Assert.Equal("down", Ui.IsRunning(18601));
-            Assert.Equal("18602", pkiCommand.pkisupport.GetPortNO());
-            Assert.Equal("127.0.0.1:18602", SystemInfo.GetIpAndPort());
+            finally
+            {
+                if (saved == null)
+                {
+                    File.Delete(appInfo);
+                }
+                else
+                {
+                    File.WriteAllText(appInfo, saved);
+                }
+            }
         }
 
         [Theory]

@@ -157,6 +157,15 @@ namespace CASH.Tests
         }
 
         [Fact]
+        public void FailedLookupForAnotherCnForgetsTheChosenCertificate()
+        {
+            Behind(Leaf, "SG");
+            string req = Portal.Request("pkiNetworkCertExt", "Nobody Here", "SG", "", "");
+            Assert.Contains("code='CR-06'", Post(req));
+            Assert.Contains("code='CR-06'", Post(req));
+        }
+
+        [Fact]
         public void EncryptThenDecryptGivesTheDataBack()
         {
             Behind(Leaf, "EN");
