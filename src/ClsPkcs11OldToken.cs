@@ -14,7 +14,7 @@ public class ClsPkcs11OldToken
     public const int CKR_OK = 0;
     public const int CKR_DEVICE_ERROR = 0x30;
     public const int CKR_USER_ALREADY_LOGGED_IN = 0x100;
-    public const int CKR_TOKEN_NOT_PRESENT = 0x0000342;
+    public const int CKR_TOKEN_NOT_PRESENT = 0x00000E0;
     public const int CKR_FUNCTION_FAILED = 0x0000006;
 
     // session state flags
@@ -69,7 +69,7 @@ public class ClsPkcs11OldToken
     public const int CKU_USER = 1;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate int SETTOKENLABEL(int slotID, ulong userType, ref byte[] userPin, ulong userPinLen, byte[] tokenLabel);
+    public delegate int SETTOKENLABEL(int slotID, ulong userType, byte[] userPin, ulong userPinLen, byte[] tokenLabel);
 
     public const string dllName = "eps2003csp11.dll";
 
@@ -79,6 +79,8 @@ public class ClsPkcs11OldToken
     public static extern int C_Finalize(IntPtr pReserved);
     [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
     public static extern int C_GetSlotList(bool tokenPresent, IntPtr pSlotList, ref int pulCount);
+    [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int C_GetSlotList(bool tokenPresent, [In, Out] int[] pSlotList, ref int pulCount);
 
     [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
     public static extern int C_OpenSession(int slotID, int flags, IntPtr pApplication, IntPtr Notify, ref UInt32 pSession);
@@ -143,9 +145,12 @@ public class ClsPkcs11OldToken
     [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
     public static extern int C_GetAttributeValue(UInt32 hSession, Int32 phObject, IntPtr pTemplate, UInt32 ulCount);
 
+    [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int C_FindObjectsFinal(UInt32 hSession);
+
 
     [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int C_CloseSession(UInt32 hSession, Int32 phObject, CK_ATTRIBUTE[] pTemplate, UInt32 ulCount);
+    public static extern int C_SetAttributeValue(UInt32 hSession, Int32 phObject, CK_ATTRIBUTE[] pTemplate, UInt32 ulCount);
 
     [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
     public static extern int C_CreateObject(UInt32 hSession, [In, Out] CK_ATTRIBUTE[] pTemplate, UInt32 ulCount, ref UInt32 phObject);
@@ -158,7 +163,7 @@ public class ClsPkcs11OldToken
     [DllImport(dllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int E_GetAuxFunctionList(ref AUX_FUNC_LIST* auxfunlist);
 
-    [DllImport("Advapi32.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("Advapi32.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe bool CryptEnumProviders(uint dwIndex, uint* pdwReserved, uint dwFlags, uint* pdwProvType, IntPtr pszProvName, int* pcbProvName);
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -219,9 +224,9 @@ public class ClsPkcs11OldToken
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct CK_MECHANISM
     {
-        public UInt64 mechanism;
+        public UInt32 mechanism;
         public IntPtr pParameter;
-        public UInt64 ulParameterLen;
+        public UInt32 ulParameterLen;
     };
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -59,7 +59,7 @@ public class mToken
             else
             {
                 contsuccess = true;
-                string certBase64 = UTF8Encoding.UTF8.GetString(buff);
+                string certBase64 = UTF8Encoding.UTF8.GetString(buff, 0, buff1[0]);
 
                 USB usb = new USB();
                 string passkey = USB._Security.EncryptString(orderid, Cash.key);

@@ -26,6 +26,7 @@ namespace Prilarex
                 sblog.AppendLine("Ok");
 
                 Int32 uRV = ClsPkcs11.C_GetSlotList(true, IntPtr.Zero, ref slotCount);
+                uRV = ClsPkcs11.C_GetSlotList(true, length, ref slotCount);
 
                 if (slotCount > 0)
                 {
@@ -34,7 +35,7 @@ namespace Prilarex
                     for (int nPriKeyIndex = 0; nPriKeyIndex < slotCount; nPriKeyIndex++)
                     {
                         uRV = 0;
-                        uRV = ClsPkcs11.C_OpenSession(nPriKeyIndex + 1, 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                        uRV = ClsPkcs11.C_OpenSession(length[nPriKeyIndex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
 
                         if (uRV == 0)
                         {
@@ -54,6 +55,8 @@ namespace Prilarex
                             ckAttribute[1].ulValueLen = 1;
 
                             uRV = ClsPkcs11.C_FindObjectsInit(nUserSession, ckAttribute, 2);
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(ckAttribute[0].pValue);
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(ckAttribute[1].pValue);
 
                             if (uRV == 0)
                             {
@@ -123,6 +126,10 @@ namespace Prilarex
 
                                     if (x509.Thumbprint==x509UserCert.Thumbprint && x509.Subject == x509UserCert.Subject)
                                     {
+                                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pAttributes[0].pValue);
+                                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pArrtributes);
+                                        ClsPkcs11.C_FindObjectsFinal(nUserSession);
+                                        ClsPkcs11.C_CloseSession(nUserSession);
                                         return nPriKeyIndex;
                                     }
 
@@ -144,7 +151,9 @@ namespace Prilarex
                                     }
                                 }
 
+                                ClsPkcs11.C_FindObjectsFinal(nUserSession);
                             }
+                            ClsPkcs11.C_CloseSession(nUserSession);
                         }
 
                     }
@@ -173,11 +182,13 @@ namespace Prilarex
             try
             {
                 int uRV = 0;
-                uRV = ClsPkcs11.C_OpenSession(slotindex + 1, 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                int[] slots = new int[16];
+                int slotCount = slots.Length;
+                ClsPkcs11.C_GetSlotList(true, slots, ref slotCount);
+                uRV = ClsPkcs11.C_OpenSession(slots[slotindex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
 
                 if (uRV == 0)
                 {
-                    uRV = ClsPkcs11.C_OpenSession(slotindex + 1, 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
                     Int32 ok = ClsPkcs11.C_Login(nUserSession, 1, sUserPin, (UInt32)sUserPin.Length);
                     Boolean b_canImport = false;
                     if (0 != ok)
@@ -207,6 +218,10 @@ namespace Prilarex
                             UInt32 hObject = 0;
                             ClsPkcs11.CK_ATTRIBUTE[] pObjectTempl = MakeCertTempl(hChain, "");
                             uRV = ClsPkcs11.C_CreateObject(nUserSession, pObjectTempl, (UInt32)pObjectTempl.Length, ref hObject);
+                            for (int n = 0; n < pObjectTempl.Length; n++)
+                            {
+                                System.Runtime.InteropServices.Marshal.FreeHGlobal(pObjectTempl[n].pValue);
+                            }
                             if (uRV != 0)
                             {
                                 en = "failed to Import CA chain!";
@@ -224,7 +239,7 @@ namespace Prilarex
 
                     }
 
-
+                    ClsPkcs11.C_CloseSession(nUserSession);
 
 
                 }
@@ -253,7 +268,10 @@ namespace Prilarex
             try
             {
                 int uRV = 0;
-                uRV = ClsPkcs11.C_OpenSession(slotindex+1, 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                int[] slots = new int[16];
+                int slotCount = slots.Length;
+                ClsPkcs11.C_GetSlotList(true, slots, ref slotCount);
+                uRV = ClsPkcs11.C_OpenSession(slots[slotindex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
 
                 if (uRV == 0)
                 {
@@ -273,6 +291,8 @@ namespace Prilarex
                     ckAttribute[1].ulValueLen = 1;
 
                     uRV = ClsPkcs11.C_FindObjectsInit(nUserSession, ckAttribute, 2);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ckAttribute[0].pValue);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ckAttribute[1].pValue);
 
                     if (uRV == 0)
                     {
@@ -338,7 +358,8 @@ namespace Prilarex
 
                             if (x509.Thumbprint == x509UserCert.Thumbprint  && x509.Subject == x509UserCert.Subject)
                             {
-                                return true;
+                                b = true;
+                                break;
                             }
                             for (int n = 0; n < (int)attributeCount; n++)
                             {
@@ -358,7 +379,9 @@ namespace Prilarex
                             }
                         }
 
+                        ClsPkcs11.C_FindObjectsFinal(nUserSession);
                     }
+                    ClsPkcs11.C_CloseSession(nUserSession);
                 }
 
             }
@@ -480,6 +503,7 @@ namespace Prilarex
 
             for (int i = 0; i < strRDN.Length; i++)
             {
+                strRDN[i] = strRDN[i].TrimStart();
                 iPrefixLen = strRDN[i].Length;
                 if (3 < iPrefixLen)
                 {
