@@ -189,6 +189,8 @@ namespace Prilarex
 
                 if (uRV == 0)
                 {
+                    ClsPkcs11.C_CloseSession(nUserSession);
+                    uRV = ClsPkcs11.C_OpenSession(slots[slotindex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
                     Int32 ok = ClsPkcs11.C_Login(nUserSession, 1, sUserPin, (UInt32)sUserPin.Length);
                     Boolean b_canImport = false;
                     if (0 != ok)
