@@ -36,10 +36,9 @@ public class SystemInfo
     {
         using (var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
         {
-            var ipHostInfo = Dns.GetHostAddresses(hostname)[0];
-
             try
             {
+                var ipHostInfo = Dns.GetHostAddresses(hostname)[0];
                 clientSocket.Connect(ipHostInfo, int.Parse(port));
                 return true;
             }

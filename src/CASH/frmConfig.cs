@@ -101,8 +101,10 @@ namespace CASH
                     lblipport.ForeColor = System.Drawing.Color.Red;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                lblipport.Text = ex.Message;
+                lblipport.ForeColor = System.Drawing.Color.Red;
             }
         }
 

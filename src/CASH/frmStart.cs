@@ -202,15 +202,20 @@ namespace CASH
         }
 
         /// <summary>
-        /// Reruns startup configuration without checking its status. It then shows imageList1 image
-        /// 0 (Tick-50x50.png) until tmrSycn ticks after its 10000 ms interval and restores the
-        /// refresh icon.
+        /// Reruns startup configuration. A failed: status shows its message and no tick; otherwise
+        /// imageList1 image 0 (Tick-50x50.png) shows until tmrSycn ticks after its 10000 ms
+        /// interval and restores the refresh icon.
         /// </summary>
         private void syncToolStripMenuItem_Click(object sender, EventArgs e)
         {
             try
             {
                 string status = startup.StartUpConfiguration();
+                if (status.StartsWith("failed:"))
+                {
+                    MessageBox.Show(status.Substring(7), "CASH Solution", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
                 syncToolStripMenuItem.Image = imageList1.Images[0];
                 tmrSycn.Start();
                 return;
@@ -264,6 +269,7 @@ namespace CASH
         /// <summary>
         /// Restarts the listener on whatever port GetPortNO now returns. It skips the busy-port
         /// check that CheckPortAndStartServer makes and leaves the Settings item's text unchanged.
+        /// A failure to stop or start shows its message.
         /// </summary>
         public void ChangePortNo()
         {
@@ -285,9 +291,9 @@ namespace CASH
                 notifyIcon1.BalloonTipText = "Signing service is running, Port No.(" + portno + ")";
                 notifyIcon1.ShowBalloonTip(3000);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                MessageBox.Show(ex.Message, "CASH Solution", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
         }

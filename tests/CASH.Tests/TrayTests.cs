@@ -80,6 +80,18 @@ namespace CASH.Tests
         }
 
         [Fact]
+        public void ChangePortNoShowsWhyTheServiceCannotStart()
+        {
+            var busy = new TcpListener(IPAddress.Loopback, 18601);
+            busy.Start();
+            try
+            {
+                Assert.Single(Ui.Messages(() => tray.ChangePortNo()));
+            }
+            finally { busy.Stop(); }
+        }
+
+        [Fact]
         public void SettingsMovesTheServiceToTheChosenPortAndTheNextStartUsesIt()
         {
             string appInfo = SystemInfo.CacheDir + "app-info";

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -56,12 +57,12 @@ namespace CASH.Tests
             Directory.Delete(dir, true);
         }
 
-        /// <summary>Clicks the tray's Sync item; true when the tick icon's timer runs.</summary>
-        static bool Sync()
+        /// <summary>Clicks the tray's Sync item; true when the tick icon's timer runs. shown: the messages it shows.</summary>
+        static bool Sync(out List<string> shown)
         {
             using (frmStart f = new frmStart())
             {
-                typeof(frmStart).GetMethod("syncToolStripMenuItem_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { null, EventArgs.Empty });
+                shown = Ui.Messages(() => Ui.Call(f, "syncToolStripMenuItem_Click"));
                 return ((System.Windows.Forms.Timer)typeof(frmStart).GetField("tmrSycn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).Enabled;
             }
         }
@@ -69,7 +70,9 @@ namespace CASH.Tests
         [Fact]
         public void SyncSavesEncCerAndInfraThenInfraIsCurrent()
         {
-            Assert.True(Sync());
+            List<string> shown;
+            Assert.True(Sync(out shown));
+            Assert.Empty(shown);
             Assert.True(File.Exists("enc.cer") && File.Exists("infra.xml"));
             Assert.Equal("success:Infra is up to date", startup.StartUpConfiguration());
         }
@@ -88,8 +91,19 @@ namespace CASH.Tests
         {
             server.Stop();
             Assert.StartsWith("failed:", startup.StartUpConfiguration());
-            Assert.True(Sync());
+            List<string> shown;
+            Assert.False(Sync(out shown));
+            Assert.StartsWith("Encryption certificate not found", Assert.Single(shown));
             Assert.Equal("NoChange:", startup.GetExeVersion("2.0.5.0"));
+        }
+
+        [Fact]
+        public void DecryptingGivesBackTheEncryptedText()
+        {
+            // the program's own _Security (VendorServer links a copy of it too)
+            Type security = typeof(startup).Assembly.GetType("API.Utility._Security");
+            object sealedText = security.GetMethod("EncryptString").Invoke(null, new object[] { "token" });
+            Assert.Equal("token", security.GetMethod("DecryptString").Invoke(null, new[] { sealedText }));
         }
 
         [Theory]

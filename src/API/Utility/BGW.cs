@@ -16,8 +16,8 @@ namespace API.Utility
         public string resp { get; set; }
         public string RequestType { get; set; }
 
-        static frmProgress _pro;
-        static BackgroundWorker m_oWorker;
+        frmProgress _pro;
+        BackgroundWorker m_oWorker;
 
         private bool workStatus = true;
 

@@ -103,12 +103,6 @@ namespace _a._LoginApi
 
             }catch(Exception ex)
             {
-                if (EncCertificateUrl.StartsWith("https://")&&ex.Message== "The remote server returned an error: (404) Not Found.")
-                {
-                    EncCertificateUrl = EncCertificateUrl.Replace("https://", "http://");
-                    return GetEncCertificateUrl(soap);
-                }
-
                 return "failed:" + ex.Message;
             }
         }
@@ -139,11 +133,6 @@ namespace _a._LoginApi
             }
             catch (Exception ex)
             {
-                if (PostUrlCheckVersion.StartsWith("https://") && ex.Message == "The remote server returned an error: (404) Not Found.")
-                {
-                    PostUrlCheckVersion = PostUrlCheckVersion.Replace("https://", "http://");
-                    return PostCheckVersion();
-                }
                 return "failed:" + ex.Message;
             }
         }
