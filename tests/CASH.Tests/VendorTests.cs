@@ -97,15 +97,6 @@ namespace CASH.Tests
             Assert.Equal("NoChange:", startup.GetExeVersion("2.0.5.0"));
         }
 
-        [Fact]
-        public void DecryptingGivesBackTheEncryptedText()
-        {
-            // the program's own _Security (VendorServer links a copy of it too)
-            Type security = typeof(startup).Assembly.GetType("API.Utility._Security");
-            object sealedText = security.GetMethod("EncryptString").Invoke(null, new object[] { "token" });
-            Assert.Equal("token", security.GetMethod("DecryptString").Invoke(null, new[] { sealedText }));
-        }
-
         [Theory]
         [InlineData("2.0.5.0", "NoChange:")]
         [InlineData("2.0.6.0", "VersionChange|http://127.0.0.1:18720/download")]

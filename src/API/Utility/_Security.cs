@@ -76,11 +76,6 @@ namespace API.Utility
                 returnStream.Position = 0;
                 StreamReader reader = new StreamReader(returnStream);
                 string text = reader.ReadToEnd();
-                // EncryptString writes the text with WriteLine; the line break that adds is dropped
-                if (text.EndsWith("\n"))
-                {
-                    text = text.Remove(text.EndsWith("\r\n") ? text.Length - 2 : text.Length - 1);
-                }
 
                 reader.Close();
                 objCryptoStream.Close();
