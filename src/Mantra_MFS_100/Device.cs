@@ -53,6 +53,8 @@ namespace Mantra_MFS_100
             Message outmsg = new Message();
             try
             {
+                if (mfs100 != null)
+                    Disconnect();
                 mfs100 = new MANTRA.MFS100();
                 mfs100.OnMFS100Attached += OnMFS100Attached;
                 mfs100.OnMFS100Detached += OnMFS100Detached;
@@ -63,8 +65,7 @@ namespace Mantra_MFS_100
                     outmsg.IsSuccess = false;
                     outmsg.Text = mfs100.GetErrorMsg(ret);
                 }
-
-                if (mfs100.IsConnected() && ret == 0)
+                else if (mfs100.IsConnected())
                 {
                     deviceInfo = mfs100.GetDeviceInfo();
                     outmsg.SerialNo = deviceInfo.SerialNo;
@@ -147,10 +148,13 @@ namespace Mantra_MFS_100
                     outmsg.IsSuccess = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 outmsg.IsSuccess = false;
-                outmsg.Text = "Device not connected";
+                outmsg.Text = "failed:" + ex.Message;
+                biodata.Image = null;
+                biodata.Base64Data = "";
+                biodata.Quality = 0;
             }
             finally
             {

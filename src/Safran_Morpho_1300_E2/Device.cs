@@ -118,7 +118,7 @@ namespace Safran_Morpho_1300_E2
 
         public static ImageCodecInfo GetEncoder(ImageFormat format)
         {
-            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 
             foreach (ImageCodecInfo codec in codecs)
             {
@@ -143,11 +143,13 @@ namespace Safran_Morpho_1300_E2
                 request.KeepAlive = false;
                 ServicePointManager.ServerCertificateValidationCallback = customXertificateValidation;
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream receiveStream = response.GetResponseStream();
-                StreamReader readStream = new StreamReader(receiveStream);
-                string responseString = readStream.ReadToEnd();
-                result = responseString;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (Stream receiveStream = response.GetResponseStream())
+                using (StreamReader readStream = new StreamReader(receiveStream))
+                {
+                    string responseString = readStream.ReadToEnd();
+                    result = responseString;
+                }
             }
 
             catch (Exception)
@@ -169,21 +171,23 @@ namespace Safran_Morpho_1300_E2
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback = customXertificateValidation;
 
-                WebResponse response = request.GetResponse();
-                Stream streamResponse = response.GetResponseStream();
-                string responseString = "";
-                byte[] bytes = new byte[1048];
-                int n = -1;
-                while ((n = streamResponse.Read(bytes, 0, bytes.Length)) > 0)
+                using (WebResponse response = request.GetResponse())
+                using (Stream streamResponse = response.GetResponseStream())
                 {
-                    responseString += Encoding.ASCII.GetString(bytes, 0, n);
+                    string responseString = "";
+                    byte[] bytes = new byte[1048];
+                    int n = -1;
+                    while ((n = streamResponse.Read(bytes, 0, bytes.Length)) > 0)
+                    {
+                        responseString += Encoding.ASCII.GetString(bytes, 0, n);
+                    }
+                    result = responseString;
                 }
-                result = responseString;
             }
 
-            catch (Exception _ex)
+            catch (Exception)
             {
-                result = "failed:" + _ex.Message;
+                throw;
             }
 
             return result;

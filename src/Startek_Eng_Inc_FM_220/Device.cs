@@ -191,12 +191,14 @@ namespace Startek_Eng_Inc_FM_220
                         System.Drawing.Bitmap image = ShowFPImage();
                         if (image != null)
                         {
+                            if (biodata.Image != null)
+                                biodata.Image.Dispose();
                             biodata.Image = image;
                         }
                         wait++;
                     }
                     while ((d != 0) && (wait < 40));
-                    if (wait >= 40)
+                    if (d != 0)
                     {
                         ret = 0;
                         break;

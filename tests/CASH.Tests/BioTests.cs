@@ -87,7 +87,7 @@ namespace CASH.Tests
         }
 
         [Theory]
-        [InlineData("Mantra_MFS_100", 0, -1, "Device not connected to your PC")]
+        [InlineData("Mantra_MFS_100", 0, -1, "No device connected")]
         [InlineData("Safran_Morpho_1300_E2", 0, -1, "Device not connected to PC")]
         [InlineData("Startek_Eng_Inc_FM_220", 0, -1, "Fingerprint device not connected to your PC")]
         [InlineData("Mantra_MFS_100", 0, 0, "Capture timeout: finger quality too low")]
