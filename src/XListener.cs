@@ -26,7 +26,7 @@ public class XListener
         if (!listener.IsListening)
         {
             listener.Start();
-            Task.Factory.StartNew(async () => { while (true) { await Listen(listener); } }, TaskCreationOptions.LongRunning);
+            Task.Factory.StartNew(async () => { while (listener.IsListening) { await Listen(listener); } }, TaskCreationOptions.LongRunning);
             Console.WriteLine("Listener started");
         }
     }
@@ -57,8 +57,8 @@ public class XListener
                 response.AddHeader("Access-Control-Allow-Headers", "*");
             }
             response.AppendHeader("Access-Control-Allow-Origin", "*");
-            context.Response.OutputStream.Write(_responseArray, 0, _responseArray.Length);
             context.Response.KeepAlive = false;
+            context.Response.OutputStream.Write(_responseArray, 0, _responseArray.Length);
             context.Response.Close();
         }
         catch (Exception)
@@ -91,6 +91,14 @@ public class XListener
                 {
                     return "failed:Incompatible CASH Solution Configuration";
                 }
+                if (origin != "beta.vendor.example" && origin != "demo.portal.example" && origin != "www.portal.example" && origin != "secure.certsite.example")
+                {
+                    return "failed:Invalid source";
+                }
+            }
+            else
+            {
+                return "failed:Invalid source";
             }
 
 

@@ -100,6 +100,43 @@ namespace CASH.Tests
         }
 
         [Theory]
+        [InlineData("https://www.portal.example", "Service is running")]
+        [InlineData("https://www.other-portal.example", "failed:Invalid source")]
+        public void DownloadListenerTakesOnlyItsPortals(string origin, string expected)
+        {
+            var g = new global::XListener("http://127.0.0.1:18711/");
+            g.StartListen();
+            try
+            {
+                using (var wc = new WebClient())
+                {
+                    wc.Headers["Origin"] = origin;
+                    Assert.Contains(expected, wc.DownloadString("http://127.0.0.1:18711/test"));
+                }
+            }
+            finally
+            {
+                g.StopListen();
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void StoppedListenerWaitsForNoMoreRequests(bool signing)
+        {
+            var s = new SigningSolution.XListener("http://127.0.0.1:18711/");
+            var g = new global::XListener("http://127.0.0.1:18711/");
+            (signing ? (Action)s.StartListen : g.StartListen)();
+            (signing ? (Action)s.StopListen : g.StopListen)();
+            System.Threading.Thread.Sleep(200);
+            TimeSpan cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+            System.Threading.Thread.Sleep(1000);
+            cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu;
+            Assert.True(cpu.TotalMilliseconds < 300, cpu + " of processor time in a second");
+        }
+
+        [Theory]
         [InlineData("xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><pay><to>A</to><sum>100</sum></pay>", "<sum>100</sum>", "<sum>900</sum>")]
         [InlineData("text", "pay A 100", "A 100", "A 900")]
         public void SignedThenVerified(string ft, string content, string from, string to)
