@@ -387,7 +387,7 @@ namespace SigningSolution
                     pro.pdfdetail = PD;
 
                 }
-                if (cmd == "pkiNetworkCertAuth" || cmd == "pkiNetworkCertExt")
+                if (cmd.Trim().ToLower() == "pkinetworkcertauth" || cmd.Trim().ToLower() == "pkinetworkcertext")
                 {
                 }
                 else

@@ -55,7 +55,7 @@ namespace pkiCommand
                 return -1;
             }
 
-            return 0;
+            return pro.status == "failed" ? -1 : 0;
 
         }
         private static void HashPdfSignature(X509Certificate2 cert, ref SignProperties pro)
@@ -64,7 +64,7 @@ namespace pkiCommand
             {
                 byte[] hash = System.Convert.FromBase64String(pro.data);
 
-                RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PrivateKey;
+                RSA rsa = cert.GetRSAPrivateKey();
 
                 if (rsa == null)
                 {

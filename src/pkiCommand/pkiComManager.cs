@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Xml;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -277,7 +278,11 @@ namespace pkiCommand
                     case "text":
                         VerifyText(ref pro);
                         break;                 
-                    
+                    default:
+                        pro.Error_Message = "Invalid file type value";
+                        pro.Error_code = "PE-03";
+                        pro.status = "failed";
+                        break;
                 }
             }
             catch (Exception ex)
@@ -288,7 +293,7 @@ namespace pkiCommand
                 pro.txn = pro.txn;
                 return -1;
             }
-            return 0;
+            return pro.status == "failed" ? -1 : 0;
         }
         private static void VerifyPdf(ref SignProperties pro)
         {
@@ -316,11 +321,11 @@ namespace pkiCommand
                         X509Certificate2 cert = new X509Certificate2(pkcs7.SigningCertificate.GetEncoded());
                         string CRLOCSPverify = verifyCRL_OCSP(cert, pro);
                         value += "<certificate>";
-                        value += "<attribute name='CN' >" + subject + "</attribute>"
-                                + "<attribute name='O'>" + subjecto + "</attribute>"
-                                + "<attribute name='OU' >" + subjectou + "</attribute>"
-                                + "<attribute name='E' >" + subjecte + "</attribute>"
-                                + "<attribute name='CA' >" + issuer + "</attribute>"
+                        value += "<attribute name='CN' >" + SecurityElement.Escape(subject) + "</attribute>"
+                                + "<attribute name='O'>" + SecurityElement.Escape(subjecto) + "</attribute>"
+                                + "<attribute name='OU' >" + SecurityElement.Escape(subjectou) + "</attribute>"
+                                + "<attribute name='E' >" + SecurityElement.Escape(subjecte) + "</attribute>"
+                                + "<attribute name='CA' >" + SecurityElement.Escape(issuer) + "</attribute>"
                                 + "<attribute name='SN' >" + serialnumber + "</attribute>"
                                 + "<attribute name='Valid Date' >" + validfrom + "</attribute>"
                                 + "<attribute name='Expiry Date' >" + validto + "</attribute>"
@@ -380,11 +385,11 @@ namespace pkiCommand
                         string validto = signerCertificate.NotAfter.ToString();
                         string CRLOCSPverify = verifyCRL_OCSP(signerCertificate, pro);
                         value += "<certificate>";
-                        value += "<attribute name='CN' >" + subject + "</attribute>"
-                                + "<attribute name='O'>" + subjecto + "</attribute>"
-                                + "<attribute name='OU' >" + subjectou + "</attribute>"
-                                + "<attribute name='E' >" + subjecte + "</attribute>"
-                                + "<attribute name='CA' >" + issuer + "</attribute>"
+                        value += "<attribute name='CN' >" + SecurityElement.Escape(subject) + "</attribute>"
+                                + "<attribute name='O'>" + SecurityElement.Escape(subjecto) + "</attribute>"
+                                + "<attribute name='OU' >" + SecurityElement.Escape(subjectou) + "</attribute>"
+                                + "<attribute name='E' >" + SecurityElement.Escape(subjecte) + "</attribute>"
+                                + "<attribute name='CA' >" + SecurityElement.Escape(issuer) + "</attribute>"
                                 + "<attribute name='SN' >" + serialnumber + "</attribute>"
                                 + "<attribute name='Valid Date' >" + validfrom + "</attribute>"
                                 + "<attribute name='Expiry Date' >" + validto + "</attribute>";
@@ -493,11 +498,11 @@ namespace pkiCommand
                 string validto = signerCertificate.NotAfter.ToString();
                 string CRLOCSPverify = verifyCRL_OCSP(signerCertificate, pro);
                 value += "<certificate>";
-                value += "<attribute name='CN' >" + subject + "</attribute>"
-                        + "<attribute name='O'>" + subjecto + "</attribute>"
-                        + "<attribute name='OU' >" + subjectou + "</attribute>"
-                        + "<attribute name='E' >" + subjecte + "</attribute>"
-                        + "<attribute name='CA' >" + issuer + "</attribute>"
+                value += "<attribute name='CN' >" + SecurityElement.Escape(subject) + "</attribute>"
+                        + "<attribute name='O'>" + SecurityElement.Escape(subjecto) + "</attribute>"
+                        + "<attribute name='OU' >" + SecurityElement.Escape(subjectou) + "</attribute>"
+                        + "<attribute name='E' >" + SecurityElement.Escape(subjecte) + "</attribute>"
+                        + "<attribute name='CA' >" + SecurityElement.Escape(issuer) + "</attribute>"
                         + "<attribute name='SN' >" + serialnumber + "</attribute>"
                         + "<attribute name='Valid Date' >" + validfrom + "</attribute>"
                         + "<attribute name='Expiry Date' >" + validto + "</attribute>";

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
@@ -192,6 +193,31 @@ namespace CASH.Tests
             int i = Encoding.ASCII.GetString(signed).IndexOf("(PDFsharp");
             signed[i + 1] = (byte)'Q';
             Assert.Contains("<attribute name='CertVerify' >False</attribute>", Verify(signed));
+        }
+
+        [Fact]
+        public void VerifyAndCertExtKeepMarkupInNames()
+        {
+            var key = Key();
+            var store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry("k", new AsymmetricKeyEntry(key.Private), new[] { new X509CertificateEntry(Issue("CN=" + CN + ",O=Smith & Sons", key.Public, key, "CN=Smith & Sons CA", null)) });
+            var pfx = new MemoryStream();
+            store.Save(pfx, "pw".ToCharArray(), new SecureRandom());
+            Portal.Behind(new X509Certificate2(pfx.ToArray(), "pw"), CN, "SG");
+            try
+            {
+                byte[] signed = Convert.FromBase64String(Data(Post(Req("pkiNetworkSign", CN, "pdf", Convert.ToBase64String(Pdf)))));
+                foreach (string v in new[] { Verify(signed), Encoding.Default.GetString(Convert.FromBase64String(Data(Post(Req("pkiNetworkCertExt", CN, "pdf", ""))))) })
+                {
+                    XElement cert = XElement.Parse(v.StartsWith("<Signature>") ? v : "<Signature>" + v + "</Signature>").Element("certificate");
+                    Assert.Equal("Smith & Sons", cert.Elements().First(a => a.Attribute("name").Value == "O").Value);
+                    Assert.Equal("Smith & Sons CA", cert.Elements().First(a => a.Attribute("name").Value == "CA").Value);
+                }
+            }
+            finally
+            {
+                pkiCommand.pkisupport.cert = null;
+            }
         }
 
         [Fact]
