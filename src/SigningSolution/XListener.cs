@@ -213,7 +213,7 @@ namespace SigningSolution
                               select nod.Element("txn").Value).FirstOrDefault();
                 pro.txn = txn;
 
-                if (cmd == "getbiodevices" || cmd == "bioscan")
+                if (cmd.Trim().ToLower() == "getbiodevices" || cmd.Trim().ToLower() == "bioscan")
                 {
                     GetDataRequest_For_Bio(p, ref pro);
                     return;
