@@ -103,11 +103,11 @@ namespace Safran_Morpho_1300_E2
                     biodata.Image = Image.FromStream(ms);
 
                     biodata.NFIQ = int.Parse(nfiq);
-                    return new Message() { IsSuccess = true, Text = "OK" }; ;
+                    return new Message() { IsSuccess = true, Text = "OK" };
                 }
                 else
                 {
-                    return new Message() { IsSuccess = false, Text = getMothoErrMsg(rc) };
+                    return new Message() { IsSuccess = false, Text = getMorphoErrMsg(rc) };
                 }
             }
             catch (Exception ex)
@@ -141,7 +141,7 @@ namespace Safran_Morpho_1300_E2
                 request.Credentials = CredentialCache.DefaultCredentials;
                 request.ServicePoint.Expect100Continue = false;
                 request.KeepAlive = false;
-                ServicePointManager.ServerCertificateValidationCallback = customXertificateValidation;
+                ServicePointManager.ServerCertificateValidationCallback = customCertificateValidation;
 
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (Stream receiveStream = response.GetResponseStream())
@@ -154,46 +154,38 @@ namespace Safran_Morpho_1300_E2
 
             catch (Exception)
             {
-                result = HttpRequest_2(serviceUrl);
+                result = HttpRequestFallback(serviceUrl);
             }
 
             return result;
         }
 
-        public string HttpRequest_2(string serviceUrl)
+        public string HttpRequestFallback(string serviceUrl)
         {
             string result;
-            try
-            {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serviceUrl);
-                request.Method = "GET";
-                request.AllowAutoRedirect = true;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                ServicePointManager.ServerCertificateValidationCallback = customXertificateValidation;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(serviceUrl);
+            request.Method = "GET";
+            request.AllowAutoRedirect = true;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = customCertificateValidation;
 
-                using (WebResponse response = request.GetResponse())
-                using (Stream streamResponse = response.GetResponseStream())
+            using (WebResponse response = request.GetResponse())
+            using (Stream streamResponse = response.GetResponseStream())
+            {
+                string responseString = "";
+                byte[] bytes = new byte[1048];
+                int n = -1;
+                while ((n = streamResponse.Read(bytes, 0, bytes.Length)) > 0)
                 {
-                    string responseString = "";
-                    byte[] bytes = new byte[1048];
-                    int n = -1;
-                    while ((n = streamResponse.Read(bytes, 0, bytes.Length)) > 0)
-                    {
-                        responseString += Encoding.ASCII.GetString(bytes, 0, n);
-                    }
-                    result = responseString;
+                    responseString += Encoding.ASCII.GetString(bytes, 0, n);
                 }
-            }
-
-            catch (Exception)
-            {
-                throw;
+                result = responseString;
             }
 
             return result;
         }
 
-        static bool customXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        static bool customCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
             if (error == SslPolicyErrors.None)
             {
@@ -205,7 +197,7 @@ namespace Safran_Morpho_1300_E2
         }
 
         #region Error Message
-        public static string getMothoErrMsg(string code)
+        public static string getMorphoErrMsg(string code)
         {
             switch (code)
             {
