@@ -452,11 +452,11 @@ namespace CertLicense
             return xml;
         }
 
-        public static void GetIssuerDetail222(X509Certificate2 cert,ref  string xml)
+        public static void GetIssuerChainDetail(X509Certificate2 cert,ref  string xml)
         {
             if (cert != null)
             {
-                X509Certificate2 certroot = pkiCommand.pkisupport.nextCert1(cert);
+                X509Certificate2 certroot = pkiCommand.pkisupport.nextCertOrNull(cert);
                 if (certroot == null)
                     return;
 
@@ -481,7 +481,7 @@ namespace CertLicense
                 xml = xml + "</issuer>";
 
 
-                GetIssuerDetail222(certroot, ref xml);
+                GetIssuerChainDetail(certroot, ref xml);
             }
         }
 

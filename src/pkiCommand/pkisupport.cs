@@ -252,7 +252,7 @@ namespace pkiCommand
             return NextCert;
         }
 
-        public static X509Certificate2 nextCert1(X509Certificate2 leafCert)
+        public static X509Certificate2 nextCertOrNull(X509Certificate2 leafCert)
         {
             if (leafCert.Subject == leafCert.Issuer)
             {
