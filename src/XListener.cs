@@ -45,8 +45,6 @@ public class XListener
         try
         {
             HttpListenerContext context = await l.GetContextAsync();
-            string rq = context.Request.RawUrl;
-
             var resp = ProcessRq(context);
 
             byte[] _responseArray = Encoding.UTF8.GetBytes(resp);

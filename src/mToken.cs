@@ -188,7 +188,7 @@ public class mToken
             var tokens = container.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < tokens.Length - 1; i++)
             {
-                if (tokens[i].ToString() == containername)
+                if (tokens[i] == containername)
                 {
                     response = true;
                 }

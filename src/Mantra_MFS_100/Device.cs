@@ -84,9 +84,6 @@ namespace Mantra_MFS_100
                 outmsg.IsSuccess = false;
                 outmsg.Text = "failed:" + ex.Message;
             }
-            finally
-            {
-            }
             return outmsg;
         }
 

@@ -136,7 +136,7 @@ namespace Prilarex
                                     for (int n = 0; n < (int)attributeCount; n++)
                                     {
                                         System.Runtime.InteropServices.Marshal.FreeHGlobal(pAttributes[n].pValue);
-                                        pAttributes[n].pValue = System.IntPtr.Zero; ;
+                                        pAttributes[n].pValue = System.IntPtr.Zero;
                                     }
                                 }
 
@@ -147,7 +147,7 @@ namespace Prilarex
                                     if (System.IntPtr.Zero != pAttributes[n].pValue)
                                     {
                                         System.Runtime.InteropServices.Marshal.FreeHGlobal(pAttributes[n].pValue);
-                                        pAttributes[n].pValue = System.IntPtr.Zero; ;
+                                        pAttributes[n].pValue = System.IntPtr.Zero;
                                     }
                                 }
 
@@ -366,7 +366,7 @@ namespace Prilarex
                             for (int n = 0; n < (int)attributeCount; n++)
                             {
                                 System.Runtime.InteropServices.Marshal.FreeHGlobal(pAttributes[n].pValue);
-                                pAttributes[n].pValue = System.IntPtr.Zero; ;
+                                pAttributes[n].pValue = System.IntPtr.Zero;
                             }
                         }
 
@@ -377,7 +377,7 @@ namespace Prilarex
                             if (System.IntPtr.Zero != pAttributes[n].pValue)
                             {
                                 System.Runtime.InteropServices.Marshal.FreeHGlobal(pAttributes[n].pValue);
-                                pAttributes[n].pValue = System.IntPtr.Zero; ;
+                                pAttributes[n].pValue = System.IntPtr.Zero;
                             }
                         }
 

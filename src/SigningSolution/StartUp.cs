@@ -128,8 +128,7 @@ namespace SigningSolution
             try
             {
 
-                string data;
-                data = File.ReadAllText(@"infra.xml");
+                string data = File.ReadAllText(@"infra.xml");
                 data = API.Utility._Security.DecryptString(data);
 
                 byte[] data_byte = System.Convert.FromBase64String(data);

@@ -58,8 +58,6 @@ namespace SigningSolution
                 HttpListenerContext context = await l.GetContextAsync();
 
                 byte[] _responseArray = null;
-                string u = context.Request.RawUrl;
-
                 GetResponse(context, ref _responseArray);
 
                 HttpListenerRequest request = context.Request;
@@ -115,8 +113,7 @@ namespace SigningSolution
                 StreamReader reader = new StreamReader(context.Request.InputStream);
                 string postdata = reader.ReadToEnd();
 
-                string xReq = postdata;
-                xReq = System.Web.HttpUtility.UrlDecode(postdata).Replace("response=", "");
+                string xReq = System.Web.HttpUtility.UrlDecode(postdata).Replace("response=", "");
                 if (xReq != "" && xReq != null)
                 {
                     string resp = "";
@@ -131,15 +128,15 @@ namespace SigningSolution
                         switch (pro.command.Trim().ToLower())
                         {
                             case "pkinetworksign":
-                                int res = DocSigner.Signing(ref pro);
+                                DocSigner.Signing(ref pro);
                                 resp = pkisupport.CreateReturnXml(pro);
                                 break;
                             case "pkinetworksignhash":
-                                int hsgres = SignHash.GetHash(ref pro);
+                                SignHash.GetHash(ref pro);
                                 resp = pkisupport.CreateReturnXml(pro);
                                 break;
                             case "pkinetworkversign":
-                                int resv = SignVerify.Verify(ref pro);
+                                SignVerify.Verify(ref pro);
                                 resp = pkisupport.CreateReturnXml(pro);
                                 break;
                             case "pkinetworkenc":
@@ -151,7 +148,7 @@ namespace SigningSolution
                                 resp = pkisupport.CreateReturnXml(pro);
                                 break;
                             case "pkinetworkcertauth":
-                                int resca = DocSigner.pkiNetworkCertAuth(ref pro);
+                                DocSigner.pkiNetworkCertAuth(ref pro);
                                 resp = pkisupport.CreateReturnXml(pro);
                                 break;
 

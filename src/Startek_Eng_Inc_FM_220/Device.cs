@@ -37,7 +37,6 @@ namespace Startek_Eng_Inc_FM_220
         int nfiq = 0;
         public bool IsConnected()
         {
-            Message outmsg = new Message();
             if (m_hConnect == 0)
             { return false; }
             return true;
@@ -98,7 +97,7 @@ namespace Startek_Eng_Inc_FM_220
                 }
 
                 byte[] id = new byte[9];
-                int d = FM220_Native.FP_GetSerialNumber(id);
+                FM220_Native.FP_GetSerialNumber(id);
 
                 int k = 7;
                 if (id[7] != 0)
@@ -156,7 +155,6 @@ namespace Startek_Eng_Inc_FM_220
 
         public Message Scan(ref BioData biodata)
         {
-            StringBuilder sb = new StringBuilder();
             Message outmsg = new Message();
             try
             {
@@ -167,7 +165,7 @@ namespace Startek_Eng_Inc_FM_220
                 if (string.IsNullOrEmpty(devsrno))
                 {
                     byte[] id = new byte[9];
-                    int dx = FM220_Native.FP_GetSerialNumber(id);
+                    FM220_Native.FP_GetSerialNumber(id);
                     int k = 7;
                     if (id[7] != 0)
                         k = 8;

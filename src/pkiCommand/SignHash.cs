@@ -51,7 +51,6 @@ namespace pkiCommand
                 pro.Error_Message = ex.Message;
                 pro.Error_code = "";
                 pro.status = "failed";
-                pro.txn = pro.txn;
                 return -1;
             }
 
@@ -82,7 +81,6 @@ namespace pkiCommand
 
                 byte[] extSignature = pks.Sign(authenticatedAttributeBytes);
 
-                string EncryptionAlgorithm = pks.GetEncryptionAlgorithm();
                 sgn.SetExternalDigest(extSignature, null, pks.GetEncryptionAlgorithm());
                 byte[] encodedSig = sgn.GetEncodedPKCS7(hash, null, null, null, CryptoStandard.CMS);
                 pro.SignedData = System.Convert.ToBase64String(encodedSig);

@@ -290,7 +290,6 @@ namespace pkiCommand
                 pro.Error_Message = ex.Message;
                 pro.Error_code = "";
                 pro.status = "failed";
-                pro.txn = pro.txn;
                 return -1;
             }
             return pro.status == "failed" ? -1 : 0;

@@ -39,14 +39,11 @@ namespace _a._LoginApi
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                 var url = PostXmlUrl;
                 var request = (HttpWebRequest)WebRequest.Create(url);
-                var action = url;
-
-                request.Headers.Add("SOAPAction", action);
+                request.Headers.Add("SOAPAction", url);
 
                 var soapEnvelopeXml = new XmlDocument();
                 soapEnvelopeXml.XmlResolver = null;
-                var xml = xmlData;
-                soapEnvelopeXml.LoadXml(xml);
+                soapEnvelopeXml.LoadXml(xmlData);
 
                 request.Accept = "text/xml";
                 request.Method = "POST";
@@ -55,12 +52,12 @@ namespace _a._LoginApi
                 {
                     using (StreamWriter writer = new StreamWriter(stream))
                     {
-                        writer.Write(xml);
+                        writer.Write(xmlData);
                     }
                 }
 
-                Stream requestStream = request.GetResponse().GetResponseStream();
-                StreamReader stread = new StreamReader(requestStream);
+                Stream responseStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(responseStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
                 stread.Close();
@@ -94,8 +91,8 @@ namespace _a._LoginApi
                     }
                 }
 
-                Stream requestStream = request.GetResponse().GetResponseStream();
-                StreamReader stread = new StreamReader(requestStream);
+                Stream responseStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(responseStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
                 stread.Close();
@@ -123,8 +120,8 @@ namespace _a._LoginApi
 
                 request.GetRequestStream();
 
-                Stream requestStream = request.GetResponse().GetResponseStream();
-                StreamReader stread = new StreamReader(requestStream);
+                Stream responseStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(responseStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
                 stread.Close();
@@ -144,9 +141,7 @@ namespace _a._LoginApi
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                 var url = serviceUrl;
                 var request = (HttpWebRequest)WebRequest.Create(url);
-                var action = url;
-
-                request.Headers.Add("SOAPAction", action);
+                request.Headers.Add("SOAPAction", url);
                 request.Method = "POST";
 
                 using (Stream stream = request.GetRequestStream())
@@ -157,8 +152,8 @@ namespace _a._LoginApi
                     }
                 }
 
-                Stream requestStream = request.GetResponse().GetResponseStream();
-                StreamReader stread = new StreamReader(requestStream);
+                Stream responseStream = request.GetResponse().GetResponseStream();
+                StreamReader stread = new StreamReader(responseStream);
                 //Result
                 string resultXMLT = stread.ReadToEnd();
                 stread.Close();
