@@ -42,8 +42,8 @@ namespace CASH
                 BindAllIPs();
                 ShowRunningUrl();
 
-                _a._LoginApi._API l = _a._LoginApi._API.Get();
-                lblVer.Text = l.CASHSolutionVer.Replace("CASHSolutionVer:", "v");
+                _a._LoginApi._API api = _a._LoginApi._API.Get();
+                lblVer.Text = api.CASHSolutionVer.Replace("CASHSolutionVer:", "v");
 
                 if (System.IO.File.Exists(SystemInfo.CacheDir + "app-info"))
                 {
@@ -110,8 +110,8 @@ namespace CASH
 
         public static bool IsAdministrator()
         {
-            var unsername = WindowsIdentity.GetCurrent();
-            var winPrincipal = new WindowsPrincipal(unsername);
+            var identity = WindowsIdentity.GetCurrent();
+            var winPrincipal = new WindowsPrincipal(identity);
             return winPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
         }
     

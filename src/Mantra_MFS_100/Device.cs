@@ -23,7 +23,7 @@ namespace Mantra_MFS_100
 
     public class Device
     {
-        #region vairiable
+        #region Variables
         private MANTRA.MFS100 mfs100 = null;
         private int quality = 21;
         private int timeout = 8000;

@@ -35,7 +35,7 @@ namespace Prilarex
                     for (int nPriKeyIndex = 0; nPriKeyIndex < slotCount; nPriKeyIndex++)
                     {
                         uRV = 0;
-                        uRV = ClsPkcs11.C_OpenSession(length[nPriKeyIndex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                        uRV = ClsPkcs11.C_OpenSession(length[nPriKeyIndex], ClsPkcs11.CKF_RW_SESSION | ClsPkcs11.CKF_SERIAL_SESSION, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
 
                         if (uRV == 0)
                         {
@@ -185,13 +185,13 @@ namespace Prilarex
                 int[] slots = new int[16];
                 int slotCount = slots.Length;
                 ClsPkcs11.C_GetSlotList(true, slots, ref slotCount);
-                uRV = ClsPkcs11.C_OpenSession(slots[slotindex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                uRV = ClsPkcs11.C_OpenSession(slots[slotindex], ClsPkcs11.CKF_RW_SESSION | ClsPkcs11.CKF_SERIAL_SESSION, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
 
                 if (uRV == 0)
                 {
                     ClsPkcs11.C_CloseSession(nUserSession);
-                    uRV = ClsPkcs11.C_OpenSession(slots[slotindex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
-                    Int32 ok = ClsPkcs11.C_Login(nUserSession, 1, sUserPin, (UInt32)sUserPin.Length);
+                    uRV = ClsPkcs11.C_OpenSession(slots[slotindex], ClsPkcs11.CKF_RW_SESSION | ClsPkcs11.CKF_SERIAL_SESSION, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                    Int32 ok = ClsPkcs11.C_Login(nUserSession, ClsPkcs11.CKU_USER, sUserPin, (UInt32)sUserPin.Length);
                     Boolean b_canImport = false;
                     if (0 != ok)
                     {
@@ -273,7 +273,7 @@ namespace Prilarex
                 int[] slots = new int[16];
                 int slotCount = slots.Length;
                 ClsPkcs11.C_GetSlotList(true, slots, ref slotCount);
-                uRV = ClsPkcs11.C_OpenSession(slots[slotindex], 6, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                uRV = ClsPkcs11.C_OpenSession(slots[slotindex], ClsPkcs11.CKF_RW_SESSION | ClsPkcs11.CKF_SERIAL_SESSION, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
 
                 if (uRV == 0)
                 {

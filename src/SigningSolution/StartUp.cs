@@ -214,14 +214,14 @@ namespace SigningSolution
         {
             try
             {
-                System.Net.NetworkInformation.Ping a = new System.Net.NetworkInformation.Ping();
-                string c = "google.com";
-                byte[] d = new byte[32];
-                int i = 1000;
+                System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
+                string host = "google.com";
+                byte[] buffer = new byte[32];
+                int timeout = 1000;
 
-                System.Net.NetworkInformation.PingOptions o = new System.Net.NetworkInformation.PingOptions();
-                System.Net.NetworkInformation.PingReply l = a.Send(c, i, d, o);
-                if (l.Status == System.Net.NetworkInformation.IPStatus.Success)
+                System.Net.NetworkInformation.PingOptions options = new System.Net.NetworkInformation.PingOptions();
+                System.Net.NetworkInformation.PingReply reply = ping.Send(host, timeout, buffer, options);
+                if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                 {
                     return true;
                 }
