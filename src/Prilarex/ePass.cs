@@ -14,7 +14,7 @@ namespace Prilarex
             sblog.AppendLine("public static Int32 slotByusercert(string rawdata)");
             sblog.AppendLine("rawdata: " + rawdata);
             
-            int[] length = new int[16];
+            int[] slots = new int[16];
             UInt32 nUserSession = 0;
             int slotCount = 0;
 
@@ -22,20 +22,19 @@ namespace Prilarex
             {
                 sblog.AppendLine("Epass started");
 
-                IntPtr ptr = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(length, 0);
                 sblog.AppendLine("Ok");
 
                 Int32 uRV = ClsPkcs11.C_GetSlotList(true, IntPtr.Zero, ref slotCount);
-                uRV = ClsPkcs11.C_GetSlotList(true, length, ref slotCount);
+                uRV = ClsPkcs11.C_GetSlotList(true, slots, ref slotCount);
 
                 if (slotCount > 0)
                 {
                     sblog.AppendLine("slotCount:" + slotCount);
 
-                    for (int nPriKeyIndex = 0; nPriKeyIndex < slotCount; nPriKeyIndex++)
+                    for (int slotIndex = 0; slotIndex < slotCount; slotIndex++)
                     {
                         uRV = 0;
-                        uRV = ClsPkcs11.C_OpenSession(length[nPriKeyIndex], ClsPkcs11.CKF_RW_SESSION | ClsPkcs11.CKF_SERIAL_SESSION, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
+                        uRV = ClsPkcs11.C_OpenSession(slots[slotIndex], ClsPkcs11.CKF_RW_SESSION | ClsPkcs11.CKF_SERIAL_SESSION, IntPtr.Zero, IntPtr.Zero, ref nUserSession);
 
                         if (uRV == 0)
                         {
@@ -130,7 +129,7 @@ namespace Prilarex
                                         System.Runtime.InteropServices.Marshal.FreeHGlobal(pArrtributes);
                                         ClsPkcs11.C_FindObjectsFinal(nUserSession);
                                         ClsPkcs11.C_CloseSession(nUserSession);
-                                        return nPriKeyIndex;
+                                        return slotIndex;
                                     }
 
                                     for (int n = 0; n < (int)attributeCount; n++)
