@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Text;
 
 namespace Startek_Eng_Inc_FM_220
 {
